@@ -95,11 +95,11 @@ public static class HealthScoreCalculator
         return 10;
     }
     /// <summary>
-    /// The status thresholds are inclusive: 80 is Good, 79 and 50 are Warning, 49 is Critical.
+    /// The status thresholds are inclusive: 80 is Healthy, 79 and 50 are Warning, 49 is Critical.
     /// </summary>
     private static HealthStatus ToStatus(int score) => score switch
     {
-        >= GoodThreshold => HealthStatus.Good,
+        >= GoodThreshold => HealthStatus.Healthy,
         >= WarningThreshold => HealthStatus.Warning,
         _ => HealthStatus.Critical
     };

@@ -51,10 +51,10 @@ public sealed class PerformanceMonitor : IPerformanceMonitor
         {
             var memory = MemoryStatus.Read();
             yield return new PerformanceSample(
-                cpuPercent: ReadCpu(),
-                ramUsedBytes: memory.UsedBytes,
-                gpuPercent: ReadGpu(),
-                sampledAt: DateTimeOffset.Now);
+                CpuPercent: ReadCpu(),
+                RamUsedBytes: memory.UsedBytes,
+                GpuPercent: ReadGpu(),
+                Timestamp: DateTimeOffset.Now);
         }
     }
 

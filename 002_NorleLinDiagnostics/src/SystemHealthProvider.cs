@@ -45,13 +45,13 @@ public sealed partial class SystemHealthProvider : ISystemHealthProvider
             // With total = 16 GiB and used = 4 GiB, this gives 25. A total of zero gives 0, which
             // avoids a division by zero.
             var usedPercent = total > 0 ? (double)used / total * 100 : 0;
-            // Pending updates and cleanup bytes are fixed at 0, so only disks and RAM affect the
+            // Driver problems and cleanup bytes are fixed at 0, so only disks and RAM affect the
             // score.
             var assessment = HealthScoreCalculator.Calculate(new HealthFactors(
                 Disks: disks,
                 RamUsedPercent: usedPercent,
-                PendingUpdates: 0,
-                FreeableCleanupBytes: 0));
+                DriversWithProblems: 0,
+                ReclaimableBytes: 0));
             return Result.Success(new SystemHealthSnapshot
             {
                 RamTotalBytes = total,

@@ -193,7 +193,7 @@ public sealed class FileOrganizerService : IFileOrganizerService
 
             var category = _classifier.Classify(file.Name, file.Length);
             // Unrecognised files stay at the root and are reported as skipped, not moved.
-            if (category is FileCategory.Autre)
+            if (category is FileCategory.Unknown)
             {
                 skipped.Add(new SkippedFile(file.FullName, "Type de fichier non reconnu."));
                 continue;

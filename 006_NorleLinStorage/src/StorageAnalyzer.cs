@@ -88,12 +88,12 @@ public sealed class StorageAnalyzer : IStorageAnalyzer
 
         stopwatch.Stop();
 
-        string label = options.Scope == StorageScanScope.UserFolders ? UserFoldersLabel : roots[0];
+        string label = options.Scope == StorageScanScope.Quick ? UserFoldersLabel : roots[0];
 
         // Dossiers personnels ou racines multiples : un nœud « virtuel » agrège les racines mesurées,
         // afin de toujours exposer un arbre unique.
         StorageNode tree;
-        if (measuredRoots.Count == 1 && options.Scope != StorageScanScope.UserFolders)
+        if (measuredRoots.Count == 1 && options.Scope != StorageScanScope.Quick)
         {
             tree = measuredRoots[0];
         }
@@ -235,7 +235,7 @@ public sealed class StorageAnalyzer : IStorageAnalyzer
                 // soit réveillée sans saturer.
                 if (visited % 64 == 0)
                 {
-                    progress?.Report(new ScanProgress(frame.Path, visited, TotalMatches: null, frame.OwnSize));
+                    progress?.Report(new ScanProgress(frame.Path, visited, TotalCount: null, frame.OwnSize));
                 }
 
                 MeasureFiles(frame, largest);

@@ -27,7 +27,7 @@ public static class StorageScanRoots
     };
 
     /// <summary>
-    /// Racines Windows et Program Files — les deux faces 64 et 32 bits — exclues hors dossier choisi :
+    /// Racines Windows et Program Files — les deux faces 64 et 32 bits — exclues hors dossier choisi et volume entier :
     /// elles ne deviennent jamais un nœud.
     /// </summary>
     private static readonly Lazy<string[]> ExcludedRoots = new(static () =>
@@ -47,7 +47,7 @@ public static class StorageScanRoots
     /// </summary>
     /// <param name="options">Périmètre et, pour les périmètres à racine unique, le dossier racine.</param>
     /// <remarks>
-    /// <see cref="StorageScanScope.UserFolders"/> mesure les six dossiers personnels (T13.1) sous un
+    /// <see cref="StorageScanScope.Quick"/> mesure les six dossiers personnels (T13.1) sous un
     /// unique nœud racine agrégé. Les chemins sont réduits aux dossiers existants et dédupliqués en
     /// <see cref="StringComparer.OrdinalIgnoreCase"/>, pour qu'un même dossier ne soit pas mesuré deux fois.
     /// </remarks>
@@ -57,10 +57,10 @@ public static class StorageScanRoots
 
         return options.Scope switch
         {
-            StorageScanScope.UserFolders =>
+            StorageScanScope.Quick =>
                 Result.Success(UserFolders()),
 
-            StorageScanScope.SelectedDirectory or StorageScanScope.FullDisk or StorageScanScope.QuickScan =>
+            StorageScanScope.Volume or StorageScanScope.VolumeIncludingSystem or StorageScanScope.Folder =>
                 ResolveSingleRoot(options),
 
             _ => Result.Failure<IReadOnlyList<string>>(
@@ -70,11 +70,12 @@ public static class StorageScanRoots
 
     /// <summary>
     /// Vrai si le dossier ne doit jamais être mesuré pour le périmètre. En
-    /// <see cref="StorageScanScope.SelectedDirectory"/>, rien n'est exclu ; ailleurs, les zones système le sont.
+    /// <see cref="StorageScanScope.Folder"/> et <see cref="StorageScanScope.VolumeIncludingSystem"/>, rien
+    /// n'est exclu ; ailleurs, les zones système le sont.
     /// </summary>
     public static bool IsExcluded(string directoryPath, StorageScanScope scope)
     {
-        if (scope == StorageScanScope.SelectedDirectory)
+        if (scope is StorageScanScope.Folder or StorageScanScope.VolumeIncludingSystem)
         {
             return false;
         }
