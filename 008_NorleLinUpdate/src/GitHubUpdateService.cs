@@ -22,8 +22,12 @@ public sealed class GitHubUpdateService : IUpdateService
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        // The repository is inserted into the path as given, so it must be "owner/name".
-        _releasesApi = new Uri($"https://api.github.com/repos/{repository}/releases/latest");
+        // The repository is inserted into the path as given, so it must be "owner/name". The
+        // NORLELIN_RELEASES_API setting names another release server (unset: api.github.com).
+        var api = Environment.GetEnvironmentVariable("NORLELIN_RELEASES_API") is { Length: > 0 } configured
+            ? configured.TrimEnd('/')
+            : "https://api.github.com";
+        _releasesApi = new Uri($"{api}/repos/{repository}/releases/latest");
     }
 
     public async Task<Result<UpdateInfo>> CheckAsync(CancellationToken cancellationToken = default)
