@@ -252,6 +252,8 @@ public sealed class FileExplorerService : IFileExplorerService
                 _journal.Delete(operationId);
             }
 
+            RemoveEmptyCategoryFolders(record.Value);
+
             return Result.Success(new OrganizationReport
             {
                 PlanId = operationId,
@@ -261,6 +263,35 @@ public sealed class FileExplorerService : IFileExplorerService
                 Duration = stopwatch.Elapsed,
             });
         }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Un rangement automatique est annulé ici aussi : les dossiers de catégorie qu'il a remplis,
+    /// directement sous le dossier rangé, sont retirés s'ils sont restés vides. Un déplacement
+    /// manuel ne vise jamais un tel dossier, qui reste en place.
+    /// </summary>
+    private void RemoveEmptyCategoryFolders(UndoRecord record)
+    {
+        var folders = record.Entries
+            .Select(e => Path.GetDirectoryName(e.To))
+            .Where(f => f is not null
+                        && string.Equals(Path.GetDirectoryName(f), record.RootFolder, StringComparison.OrdinalIgnoreCase)
+                        && FileClassifier.AllFolderNames.Contains(Path.GetFileName(f), StringComparer.OrdinalIgnoreCase))
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+        foreach (var folder in folders)
+        {
+            try
+            {
+                if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder!).Any())
+                {
+                    Directory.Delete(folder!, recursive: false);
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger.LogDebug(ex, "Dossier de catégorie « {Path} » non retiré.", folder);
+            }
+        }
     }
 
     /// <summary>Through the guard, never onto an existing item, never into itself.</summary>

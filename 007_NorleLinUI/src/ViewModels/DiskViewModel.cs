@@ -21,8 +21,8 @@ public sealed class DiskViewModel
     // Unrecognised media types give an empty label, which the view can show as nothing.
     MediaLabel = disk.MediaType switch
     {
-      StorageMediaType.Ssd => "SSD",
-      StorageMediaType.Hdd => "HDD",
+      StorageMediaType.SolidState => "SSD",
+      StorageMediaType.HardDiskDrive => "HDD",
       StorageMediaType.Removable => "Amovible",
       _ => string.Empty
     };

@@ -176,16 +176,16 @@ public sealed partial class HomeViewModel : ObservableObject, IDisposable
 
   private static string ToLabel(HealthStatus status) => status switch
   {
-    HealthStatus.Excellent => "Votre PC se porte bien",
-    HealthStatus.Attention => "Quelques points méritent votre attention",
+    HealthStatus.Healthy => "Votre PC se porte bien",
+    HealthStatus.Warning => "Quelques points méritent votre attention",
     HealthStatus.Critical => "Votre PC nécessite une intervention",
     _ => "État indéterminé"
   };
 
   private static string GlyphFor(HealthStatus status) => status switch
   {
-    HealthStatus.Excellent => "\uE930",
-    HealthStatus.Attention => "\uE7BA",
+    HealthStatus.Healthy => "\uE930",
+    HealthStatus.Warning => "\uE7BA",
     HealthStatus.Critical => "\uEA39",
     _ => "\uE9CE"
   };

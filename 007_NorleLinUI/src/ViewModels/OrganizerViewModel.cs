@@ -138,6 +138,8 @@ public sealed partial class OrganizerViewModel : ObservableObject
     /// </summary>
     public bool CanGoUp => IsIdle && ParentPath is not null;
     public bool HasSelection => SelectedCount > 0;
+    /// <summary>Undo needs an idle view and an operation to undo.</summary>
+    public bool CanUndo => IsIdle && LastOperationId is not null;
 
     /// <summary>
     /// Le rangement suggéré ne s'applique qu'une fois la proposition calculée, et jamais pendant

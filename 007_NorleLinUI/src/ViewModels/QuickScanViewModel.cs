@@ -136,8 +136,8 @@ public sealed partial class QuickScanViewModel : ObservableObject
             return;
         }
 
-        // Only drivers with ProblemDetected count; any such driver makes the finding Critical.
-        var problems = drivers.Value.Count(d => d.Status == DriverStatus.ProblemDetected);
+        // Only Failing drivers count; any such driver makes the finding Critical.
+        var problems = drivers.Value.Count(d => d.Status == DriverStatus.Failing);
         if (problems == 0)
         {
             return;

@@ -13,7 +13,7 @@ public sealed record SmartViewModel(SmartStatus Model)
     public string ModelName => Model.Model;
 
     /// <summary>Détail machine (température, etc.).</summary>
-    public string Detail => Model.Detail;
+    public string Detail => Model.Message;
 
     /// <summary>
     /// Statut dérivé de la santé prédite : sain = Sain,

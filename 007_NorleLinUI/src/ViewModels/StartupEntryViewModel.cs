@@ -29,8 +29,8 @@ public sealed partial class StartupEntryViewModel : ObservableObject
   /// <summary>Emplacement de l'entrée.</summary>
   public string LocationLabel => Model.Location switch
   {
-    StartupLocation.CurrentUserRun => "Cet utilisateur",
-    StartupLocation.LocalMachineRun => "Tous les utilisateurs",
+    StartupLocation.CurrentUserRegistry => "Cet utilisateur",
+    StartupLocation.LocalMachineRegistry => "Tous les utilisateurs",
     StartupLocation.StartupFolder => "Dossier Démarrage",
     _ => "Inconnue",
   };
