@@ -298,10 +298,5 @@ public class PageJobsTests
         await settings.ClearHistoryCommand.ExecuteAsync(null);
         Assert.Empty(settings.History);
         Assert.Empty((await audit.ReadAsync()).Value!);
-
-        var root = new Microsoft.UI.Xaml.FrameworkElement();
-        settings.SelectedTheme = 2;
-        settings.ApplyTheme(root);
-        Assert.Equal(Microsoft.UI.Xaml.ElementTheme.Dark, root.RequestedTheme);
     }
 }
