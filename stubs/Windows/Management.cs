@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using NorleLin.Stubs.Windows;
 
 namespace System.Management;
 
@@ -187,27 +188,13 @@ public class ManagementClass : IDisposable
 }
 
 /// <summary>The JSON repository, read anew for each query.</summary>
-internal sealed partial class Wmi
+internal sealed partial class Wmi : JsonStandInFile
 {
-    private static readonly JsonNodeOptions Options = new() { PropertyNameCaseInsensitive = true };
-
-    private readonly string? _path;
-    private readonly JsonObject _root;
-
-    private Wmi(string? path, JsonObject root)
+    private Wmi() : base("NORLELIN_WMI")
     {
-        _path = path;
-        _root = root;
     }
 
-    public static Wmi Load()
-    {
-        var path = Environment.GetEnvironmentVariable("NORLELIN_WMI");
-        var root = !string.IsNullOrEmpty(path) && File.Exists(path)
-            ? JsonNode.Parse(File.ReadAllText(path), Options)!.AsObject()
-            : new JsonObject(Options);
-        return new Wmi(path, root);
-    }
+    public static Wmi Load() => new();
 
     /// <summary>"\\.\root\wmi" and "\\localhost\root\default" name the namespaces root\wmi and root\default.</summary>
     public static string NameSpace(string scope) =>
@@ -239,7 +226,7 @@ internal sealed partial class Wmi
 
     public List<JsonObject> Instances(string nameSpace, string className)
     {
-        if (_root[nameSpace] is not JsonObject classes) throw new ManagementException("Invalid namespace");
+        if (Root[nameSpace] is not JsonObject classes) throw new ManagementException("Invalid namespace");
         if (classes[className] is not JsonArray instances) throw new ManagementException("Invalid class");
         return instances.OfType<JsonObject>().ToList();
     }
@@ -255,9 +242,8 @@ internal sealed partial class Wmi
 
     public void Add(string nameSpace, string className, JsonObject instance)
     {
-        ((JsonArray)_root[nameSpace]![className]!).Add(instance);
-        if (!string.IsNullOrEmpty(_path))
-            File.WriteAllText(_path, _root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        ((JsonArray)Root[nameSpace]![className]!).Add(instance);
+        Save();
     }
 
     /// <summary>Numbers compare by value, text without case.</summary>

@@ -4,6 +4,7 @@
 // an array of numbers as byte[]. SetValue writes the file back. Names compare without case.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using NorleLin.Stubs.Windows;
 
 namespace Microsoft.Win32;
 
@@ -76,27 +77,13 @@ public sealed class RegistryKey : IDisposable
 }
 
 /// <summary>The JSON file behind the registry, read anew for each hive access.</summary>
-internal sealed class RegistryFile
+internal sealed class RegistryFile : JsonStandInFile
 {
-    private static readonly JsonNodeOptions Options = new() { PropertyNameCaseInsensitive = true };
-
-    private readonly string? _path;
-    private readonly JsonObject _root;
-
-    private RegistryFile(string? path, JsonObject root)
+    private RegistryFile() : base("NORLELIN_REGISTRY")
     {
-        _path = path;
-        _root = root;
     }
 
-    public static RegistryFile Load()
-    {
-        var path = Environment.GetEnvironmentVariable("NORLELIN_REGISTRY");
-        var root = !string.IsNullOrEmpty(path) && File.Exists(path)
-            ? JsonNode.Parse(File.ReadAllText(path), Options)!.AsObject()
-            : new JsonObject(Options);
-        return new RegistryFile(path, root);
-    }
+    public static RegistryFile Load() => new();
 
     /// <summary>A key exists when it is listed, or when a listed key lies below it.</summary>
     public bool Exists(string hive, string path) =>
@@ -105,15 +92,15 @@ internal sealed class RegistryFile
 
     public JsonObject? Values(string hive, string path, bool create)
     {
-        if (_root[hive] is not JsonObject keys)
+        if (Root[hive] is not JsonObject keys)
         {
             if (!create) return null;
-            _root[hive] = keys = new JsonObject(Options);
+            Root[hive] = keys = NewObject();
         }
 
         if (keys[path] is JsonObject values) return values;
         if (!create) return null;
-        keys[path] = values = new JsonObject(Options);
+        keys[path] = values = NewObject();
         return values;
     }
 
@@ -127,14 +114,6 @@ internal sealed class RegistryFile
             .ToArray();
     }
 
-    public void Save()
-    {
-        if (!string.IsNullOrEmpty(_path))
-        {
-            File.WriteAllText(_path, _root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        }
-    }
-
     private IEnumerable<string> Keys(string hive) =>
-        _root[hive] is JsonObject keys ? keys.Select(k => k.Key) : [];
+        Root[hive] is JsonObject keys ? keys.Select(k => k.Key) : [];
 }
