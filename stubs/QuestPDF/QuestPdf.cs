@@ -39,7 +39,7 @@ namespace QuestPDF.Infrastructure
         void Set(Element element);
     }
 
-    public sealed record TextStyle(double Size = 12, string Family = "Sans", bool Bold = false, string Color = "#000000")
+    public sealed record TextStyle(double Size = 12, string Family = "Sans", bool Bold = false, string Color = "#000000", bool Centered = false)
     {
         public static TextStyle Default { get; } = new();
     }
@@ -109,7 +109,7 @@ namespace QuestPDF.Fluent
         public Slot Child { get; } = new();
 
         public override IEnumerable<Row> Layout(XGraphics measure, double width, TextStyle style) =>
-            Child.Layout(measure, width, style with { Family = style.Family + "|center" });
+            Child.Layout(measure, width, style with { Centered = true });
     }
 
     internal sealed class LineElement(double thickness) : Element
@@ -241,14 +241,12 @@ namespace QuestPDF.Fluent
         /// </summary>
         public override IEnumerable<Row> Layout(XGraphics measure, double width, TextStyle style)
         {
-            var centered = style.Family.EndsWith("|center", StringComparison.Ordinal);
-            var baseStyle = centered ? style with { Family = style.Family[..^7] } : style;
             var sample = new PageContext(999, 999);
             var lines = new List<List<(TextSpanDescriptor Span, string Word, TextStyle Style, double Width)>> { new() };
             var lineWidth = 0.0;
             foreach (var span in _spans)
             {
-                var spanStyle = span.Style(baseStyle);
+                var spanStyle = span.Style(style);
                 var font = Pdf.Font(spanStyle);
                 foreach (var word in SplitKeepingSpaces(span.Content(sample)))
                 {
@@ -266,12 +264,12 @@ namespace QuestPDF.Fluent
 
             foreach (var line in lines)
             {
-                var height = line.Count == 0 ? baseStyle.Size * 1.2 : line.Max(w => w.Style.Size) * 1.2;
+                var height = line.Count == 0 ? style.Size * 1.2 : line.Max(w => w.Style.Size) * 1.2;
                 yield return new Row(height, (g, x, y, page) =>
                 {
                     var pieces = line.Select(w => (w.Style, Text: Resolve(w, page))).ToArray();
                     var total = pieces.Sum(p => g.MeasureString(p.Text, Pdf.Font(p.Style)).Width);
-                    var left = centered ? x + (width - total) / 2 : x;
+                    var left = style.Centered ? x + (width - total) / 2 : x;
                     foreach (var (pieceStyle, text) in pieces)
                     {
                         var font = Pdf.Font(pieceStyle);
