@@ -417,7 +417,7 @@ namespace QuestPDF.Fluent
         {
             Pdf.EnsureFonts();
             using var pdf = new PdfDocument();
-            var drawn = new List<(PdfPage Page, PageDescriptor Descriptor, double Width, Row[] Header, Row[] Footer)>();
+            var drawn = new List<(PdfPage Page, PageDescriptor Descriptor, Row[] Header, Row[] Footer)>();
             foreach (var descriptor in _pages)
             {
                 var width = descriptor.PageSize.Width - 2 * descriptor.MarginPoints;
@@ -435,7 +435,7 @@ namespace QuestPDF.Fluent
                     var page = pdf.AddPage();
                     page.Width = XUnit.FromPoint(descriptor.PageSize.Width);
                     page.Height = XUnit.FromPoint(descriptor.PageSize.Height);
-                    drawn.Add((page, descriptor, width, header, footer));
+                    drawn.Add((page, descriptor, header, footer));
                     using var graphics = XGraphics.FromPdfPage(page);
                     var y = top;
                     // At least one row per page, so a row taller than the page cannot loop forever.
@@ -453,7 +453,7 @@ namespace QuestPDF.Fluent
 
             for (var i = 0; i < drawn.Count; i++)
             {
-                var (page, descriptor, _, header, footer) = drawn[i];
+                var (page, descriptor, header, footer) = drawn[i];
                 var context = new PageContext(i + 1, drawn.Count);
                 using var graphics = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
                 var y = descriptor.MarginPoints;
