@@ -269,7 +269,11 @@ public class PageJobsTests
         Assert.True(browsers.CanClean);
         Assert.Contains("Vous serez déconnecté", browsers.BuildConfirmationSummary());
 
+        var raised = new List<string?>();
+        browsers.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         await browsers.CleanCommand.ExecuteAsync(null);
+        Assert.False(browsers.CanClean);
+        Assert.Contains(nameof(browsers.CanClean), raised);
         Assert.False(File.Exists(Path.Combine(temp.Path, "Local/Google/Chrome/User Data/Default/Network/Cookies")));
         Assert.False(File.Exists(Path.Combine(temp.Path, "Roaming/Mozilla/Firefox/Profiles/abc.default/cookies.sqlite")));
         Assert.True(File.Exists(Path.Combine(temp.Path, "Local/Google/Chrome/User Data/Default/History")));

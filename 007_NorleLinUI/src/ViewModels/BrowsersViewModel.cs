@@ -19,6 +19,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsIdle))]
+    [NotifyPropertyChangedFor(nameof(CanClean))]
     [NotifyCanExecuteChangedFor(nameof(ScanCommand))]
     private bool _isBusy;
 
@@ -35,6 +36,7 @@ public sealed partial class BrowsersViewModel : ObservableObject
     private string _selectedSize = "—";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanClean))]
     private bool _hasSelection;
 
     public ObservableCollection<BrowserProfileViewModel> Profiles { get; } = new();
@@ -241,9 +243,6 @@ public sealed partial class BrowsersViewModel : ObservableObject
         HasSelection = total > 0
                        || Profiles.Any(p => p.Categories.Any(c => c.IsSelected));
         SelectedSize = HasSelection ? ByteFormatter.Format(total) : "—";
-        // CanClean is computed, not generated, so it must be raised by hand after HasSelection
-        // changes.
-        OnPropertyChanged(nameof(CanClean));
     }
 }
 

@@ -14,6 +14,15 @@ public sealed partial class SettingsPage : Page
     {
         // Assigned before InitializeComponent so x:Bind paths never read a null ViewModel.
         ViewModel = App.Current.Services.GetRequiredService<SettingsViewModel>();
+
+        // The view model is new at each visit: it starts from the theme the window already has,
+        // so the list's first selection does not reset it.
+        ViewModel.SelectedTheme = (App.Current.MainWindow?.Content as FrameworkElement)?.RequestedTheme switch
+        {
+            ElementTheme.Light => 1,
+            ElementTheme.Dark => 2,
+            _ => 0,
+        };
         InitializeComponent();
     }
 
