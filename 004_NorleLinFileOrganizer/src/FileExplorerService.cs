@@ -162,34 +162,44 @@ public sealed class FileExplorerService : IFileExplorerService
             return Result.Failure<OrganizationReport>(destination.Error, destination.ErrorCode);
         }
 
-        var record = new UndoRecord(
-            Guid.NewGuid(),
-            destination.Value,
-            DateTimeOffset.Now,
-            paths.Select(p => new UndoEntry(p, Path.Combine(destination.Value, Path.GetFileName(Path.TrimEndingDirectorySeparator(p)))))
-                .ToArray());
+        // Seuls les éléments acceptés entrent au journal : un refus n'y laisse aucune entrée que
+        // l'annulation prendrait pour un déplacement.
+        var failures = new List<CleaningFailure>();
+        var accepted = new List<UndoEntry>();
+        foreach (var path in paths)
+        {
+            var entry = new UndoEntry(path, Path.Combine(destination.Value, Path.GetFileName(Path.TrimEndingDirectorySeparator(path))));
+            var movable = CheckMove(entry.From, entry.To);
+            if (movable.IsFailure)
+            {
+                failures.Add(new CleaningFailure(entry.From, movable.Error));
+            }
+            else
+            {
+                accepted.Add(entry);
+            }
+        }
+
+        var record = new UndoRecord(Guid.NewGuid(), destination.Value, DateTimeOffset.Now, accepted.ToArray());
 
         // Le journal d'abord : si le déplacement est interrompu, il reste annulable.
-        var written = await _journal.WriteAsync(record, cancellationToken).ConfigureAwait(false);
-        if (written.IsFailure)
+        if (accepted.Count > 0)
         {
-            return Result.Failure<OrganizationReport>(written.Error, written.ErrorCode);
+            var written = await _journal.WriteAsync(record, cancellationToken).ConfigureAwait(false);
+            if (written.IsFailure)
+            {
+                return Result.Failure<OrganizationReport>(written.Error, written.ErrorCode);
+            }
         }
 
         return await Task.Run(() =>
         {
             var stopwatch = Stopwatch.StartNew();
-            var failures = new List<CleaningFailure>();
             var moved = 0;
             foreach (var entry in record.Entries)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var outcome = CheckMove(entry.From, entry.To);
-                if (outcome.IsSuccess)
-                {
-                    outcome = Try(() => Move(entry.From, entry.To), "Déplacement impossible");
-                }
-
+                var outcome = Try(() => Move(entry.From, entry.To), "Déplacement impossible");
                 if (outcome.IsFailure)
                 {
                     failures.Add(new CleaningFailure(entry.From, outcome.Error));

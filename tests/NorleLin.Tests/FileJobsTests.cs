@@ -114,6 +114,22 @@ public class FileJobsTests
         Assert.True(File.Exists(Path.Combine(temp.Path, "Sub", "inside.txt")));
         Assert.Empty(Directory.EnumerateFileSystemEntries(destination));
         Assert.Equal(OrganizerErrorCodes.JournalNotFound, (await explorer.UndoAsync(moved.PlanId)).ErrorCode);
+
+        // A refused move is not journaled: the undo leaves the file that was already there.
+        temp.File("Rangement/image.png", 5);
+        var partly = (await explorer.MoveAsync([Path.Combine(temp.Path, "image.png"), Path.Combine(temp.Path, "mémo.txt")], destination)).Value!;
+        Assert.Equal(1, partly.FilesMoved);
+        Assert.Single(partly.Failures, f => f.Path.EndsWith("image.png"));
+        File.Move(Path.Combine(temp.Path, "image.png"), Path.Combine(temp.Path, "image-2023.png"));
+        var restored = (await explorer.UndoAsync(partly.PlanId)).Value!;
+        Assert.Equal((1, 0), (restored.FilesMoved, restored.Failures.Count));
+        Assert.True(File.Exists(Path.Combine(temp.Path, "mémo.txt")));
+        Assert.Equal(5, new FileInfo(Path.Combine(destination, "image.png")).Length);
+        Assert.Equal(OrganizerErrorCodes.JournalNotFound, (await explorer.UndoAsync(partly.PlanId)).ErrorCode);
+
+        var refused = (await explorer.MoveAsync([Path.Combine(temp.Path, "absent.txt")], destination)).Value!;
+        Assert.False(refused.CanUndo);
+        Assert.Equal(OrganizerErrorCodes.JournalNotFound, (await explorer.UndoAsync(refused.PlanId)).ErrorCode);
     }
 
     [Fact]

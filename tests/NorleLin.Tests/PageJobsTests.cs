@@ -215,9 +215,11 @@ public class PageJobsTests
             organizer.RecomputeSelection();
             await organizer.MoveSelectionAsync(Path.Combine(root, "Classement"));
             Assert.True(File.Exists(Path.Combine(root, "Classement", "photo.png")));
+            Assert.Equal("1 éléments déplacés. L'opération reste annulable.", organizer.StatusMessage);
             Assert.True(organizer.UndoCommand.CanExecute(null));
             await organizer.UndoCommand.ExecuteAsync(null);
             Assert.True(File.Exists(Path.Combine(root, "photo.png")));
+            Assert.Equal("Annulé : 1 éléments remis à leur place.", organizer.StatusMessage);
             Assert.Null(organizer.LastOperationId);
             Assert.Equal(4, (await Audit(temp).ReadAsync()).Value!.Count);
         }

@@ -387,13 +387,13 @@ public sealed partial class OrganizerViewModel : ObservableObject
             // Undo is offered only when the report says the operation can be undone. Otherwise any
             // earlier operation id is also forgotten, so Undo never targets an older operation.
             LastOperationId = report.CanUndo ? report.PlanId : null;
-            StatusMessage = report.Failures.Count > 0
-                ? $"{report.FilesMoved} éléments déplacés. {report.Failures.Count} ont été refusés."
-                : $"{report.FilesMoved} éléments déplacés. L'opération reste annulable.";
-
             await _audit.WriteAsync("Déplacement manuel",
                 $"{report.FilesMoved} éléments déplacés vers {destinationFolder}.");
             await RefreshAsync();
+
+            StatusMessage = report.Failures.Count > 0
+                ? $"{report.FilesMoved} éléments déplacés. {report.Failures.Count} ont été refusés."
+                : $"{report.FilesMoved} éléments déplacés. L'opération reste annulable.";
         }
         finally
         {
@@ -424,6 +424,9 @@ public sealed partial class OrganizerViewModel : ObservableObject
             }
 
             var report = result.Value;
+            await _audit.WriteAsync("Annulation", $"{report.FilesMoved} éléments remis à leur place.");
+            await RefreshAsync();
+
             // If some items could not be put back, LastOperationId is kept so Undo stays enabled
             // and can be retried. It is cleared only after a full undo.
             if (report.Failures.Count > 0)
@@ -437,9 +440,6 @@ public sealed partial class OrganizerViewModel : ObservableObject
                 StatusMessage = $"Annulé : {report.FilesMoved} éléments remis à leur place.";
                 LastOperationId = null;
             }
-
-            await _audit.WriteAsync("Annulation", $"{report.FilesMoved} éléments remis à leur place.");
-            await RefreshAsync();
         }
         finally
         {
@@ -512,13 +512,13 @@ public sealed partial class OrganizerViewModel : ObservableObject
 
             var report = result.Value;
             LastOperationId = report.CanUndo ? report.PlanId : null;
-            StatusMessage = $"{report.FilesMoved} fichiers rangés. L'opération reste annulable.";
             await _audit.WriteAsync("Rangement automatique",
                 $"{report.FilesMoved} fichiers rangés dans {_suggestion.RootFolder}.", cancellationToken);
             // The applied plan is cleared before the refresh. It describes the folder as it was
             // before the move, so it must not be applied a second time.
             ClearSuggestion();
             await RefreshAsync();
+            StatusMessage = $"{report.FilesMoved} fichiers rangés. L'opération reste annulable.";
         }
         finally
         {
