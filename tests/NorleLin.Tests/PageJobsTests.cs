@@ -229,20 +229,22 @@ public class PageJobsTests
         }
     }
 
+    private static ToolsViewModel Tools(TempFolder temp) => new(
+        new SmartReader(new FixedPrivileges(false), NullLogger<SmartReader>.Instance),
+        new BatteryReader(NullLogger<BatteryReader>.Instance),
+        new BenchmarkService(NullLogger<BenchmarkService>.Instance),
+        WindowsJobsTests.HealthProvider(),
+        new PdfReportExporter(NullLogger<PdfReportExporter>.Instance),
+        Audit(temp),
+        new BiosReader(NullLogger<BiosReader>.Instance));
+
     [Fact]
     public async Task Tools_refreshes_every_section_and_exports_the_report()
     {
         var wmi = WindowsJobsTests.StorageWmi();
         ((Dictionary<string, object[]>)wmi[@"root\cimv2"])["Win32_BIOS"] = [];
         using var host = new WindowsHost(WindowsJobsTests.Registry(), wmi);
-        var tools = new ToolsViewModel(
-            new SmartReader(new FixedPrivileges(false), NullLogger<SmartReader>.Instance),
-            new BatteryReader(NullLogger<BatteryReader>.Instance),
-            new BenchmarkService(NullLogger<BenchmarkService>.Instance),
-            WindowsJobsTests.HealthProvider(),
-            new PdfReportExporter(NullLogger<PdfReportExporter>.Instance),
-            Audit(host.Folder),
-            new BiosReader(NullLogger<BiosReader>.Instance));
+        var tools = Tools(host.Folder);
 
         await tools.RefreshCommand.ExecuteAsync(null);
         Assert.Equal("Informations à jour.", tools.StatusMessage);
@@ -256,6 +258,32 @@ public class PageJobsTests
         Assert.Equal($"Rapport exporté : {pdf}", tools.StatusMessage);
         Assert.True(new FileInfo(pdf).Length > 1000);
         Assert.Equal("Export de rapport", (await Audit(host.Folder).ReadAsync()).Value!.Single().Operation);
+    }
+
+    [Fact]
+    public async Task Tools_benchmark_measures_cpu_and_disk_and_reports_a_failed_disk_test()
+    {
+        using var temp = new TempFolder();
+        var tools = Tools(temp);
+        var tmpdir = Environment.GetEnvironmentVariable("TMPDIR");
+        try
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", temp.Path);
+            await tools.RunBenchmarkCommand.ExecuteAsync(null);
+            const string figure = @"\d[\d\s,.]* ";
+            Assert.Matches($"^Processeur — un cœur : {figure}M op/s\nProcesseur — tous les cœurs : {figure}M op/s\n" +
+                           $"Disque — lecture : {figure}Mo/s\nDisque — écriture : {figure}Mo/s$", tools.BenchmarkSummary);
+            Assert.StartsWith("Test terminé en ", tools.StatusMessage);
+            Assert.Empty(Directory.EnumerateFileSystemEntries(temp.Path));
+
+            Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(temp.Path, "absent"));
+            await tools.RunBenchmarkCommand.ExecuteAsync(null);
+            Assert.StartsWith("Test disque impossible : ", tools.BenchmarkSummary);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", tmpdir);
+        }
     }
 
     [Fact]
