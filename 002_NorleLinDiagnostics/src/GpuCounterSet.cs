@@ -56,7 +56,14 @@ internal sealed class GpuCounterSet : IDisposable
             {
                 // Each counter returns its utilization since its previous sample, so the sum is
                 // live only when reads are spaced apart.
-                total += counter.NextValue();
+                try
+                {
+                    total += counter.NextValue();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The instance closed after the sync: the next sync drops its counter.
+                }
             }
 
             // Per-instance values can sum past 100 across processes, so the total is clamped; for
@@ -95,11 +102,13 @@ internal sealed class GpuCounterSet : IDisposable
                 continue;
             }
 
+            PerformanceCounter[] counters = [];
             try
             {
                 // Only the utilization counter is kept; the other counters of the instance are
                 // disposed at once.
-                foreach (PerformanceCounter counter in category.GetCounters(instance))
+                counters = category.GetCounters(instance);
+                foreach (PerformanceCounter counter in counters)
                 {
                     if (counter.CounterName != UtilizationCounter)
                     {
@@ -113,7 +122,14 @@ internal sealed class GpuCounterSet : IDisposable
             }
             catch (InvalidOperationException)
             {
-                // The instance closed between enumeration and reading: skip it this round.
+                // The instance closed between enumeration and reading: skip it this round, and
+                // release every counter it was given.
+                foreach (PerformanceCounter counter in counters)
+                {
+                    counter.Dispose();
+                }
+
+                _counters.Remove(instance);
             }
         }
     }

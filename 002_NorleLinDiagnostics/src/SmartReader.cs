@@ -83,7 +83,8 @@ public sealed class SmartReader : ISmartReader
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Model, PNPDeviceID FROM Win32_DiskDrive");
-            foreach (var disk in searcher.Get().Cast<ManagementObject>())
+            using var disks = searcher.Get();
+            foreach (var disk in disks.Cast<ManagementObject>())
             {
                 // Each ManagementObject is disposed as the loop goes, so WMI handles are released
                 // promptly.
@@ -116,7 +117,8 @@ public sealed class SmartReader : ISmartReader
             using var searcher = new ManagementObjectSearcher(
                 @"\\.\root\wmi",
                 "SELECT InstanceName, PredictFailure FROM MSStorageDriver_FailurePredictStatus");
-            foreach (var status in searcher.Get().Cast<ManagementObject>())
+            using var statuses = searcher.Get();
+            foreach (var status in statuses.Cast<ManagementObject>())
             {
                 using (status)
                 {
