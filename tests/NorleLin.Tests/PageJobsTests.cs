@@ -196,14 +196,20 @@ public class PageJobsTests
             new FileExplorerService(guard, new FileClassifier(), journal, NullLogger<FileExplorerService>.Instance),
             new FileOrganizerService(new FileClassifier(), guard, journal, NullLogger<FileOrganizerService>.Instance),
             Audit(temp));
+        // What a button bound to the command was last told.
+        bool? goUp = null, apply = null;
+        organizer.GoUpCommand.CanExecuteChanged += (_, _) => goUp = organizer.GoUpCommand.CanExecute(null);
+        organizer.ApplySuggestionCommand.CanExecuteChanged += (_, _) => apply = organizer.ApplySuggestionCommand.CanExecute(null);
         try
         {
             await organizer.OpenCommand.ExecuteAsync(root);
             Assert.Equal(2, organizer.Files.Count);
             Assert.False(organizer.UndoCommand.CanExecute(null));
+            Assert.True(goUp);
 
             await organizer.SuggestCommand.ExecuteAsync(null);
             Assert.Equal(["Images", "Word"], organizer.Suggestion.Select(s => s.Name).Order());
+            Assert.True(apply);
             await organizer.ApplySuggestionCommand.ExecuteAsync(null);
             Assert.Empty(organizer.Files);
             Assert.True(organizer.CanUndo);
@@ -300,7 +306,12 @@ public class PageJobsTests
         Assert.Contains("Vous serez déconnecté", browsers.BuildConfirmationSummary());
 
         var raised = new List<string?>();
-        browsers.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        browsers.PropertyChanged += (_, e) =>
+        {
+            raised.Add(e.PropertyName);
+            // The user cancels once the clean is done, while it is being logged.
+            if (browsers.StatusMessage.Contains("libérés")) browsers.CleanCommand.Cancel();
+        };
         await browsers.CleanCommand.ExecuteAsync(null);
         Assert.False(browsers.CanClean);
         Assert.Contains(nameof(browsers.CanClean), raised);
@@ -309,6 +320,11 @@ public class PageJobsTests
         Assert.True(File.Exists(Path.Combine(temp.Path, "Local/Google/Chrome/User Data/Default/History")));
         Assert.EndsWith("libérés. Données de navigation supprimées.", browsers.StatusMessage);
         Assert.Empty(browsers.Profiles);
+        Assert.Equal("Nettoyage des navigateurs", Assert.Single((await Audit(temp).ReadAsync()).Value!).Operation);
+
+        // Nothing ticked: nothing is done and the status keeps the last result.
+        await browsers.CleanCommand.ExecuteAsync(null);
+        Assert.EndsWith("libérés. Données de navigation supprimées.", browsers.StatusMessage);
     }
 
     [Fact]

@@ -113,18 +113,19 @@ public sealed partial class BrowsersViewModel : ObservableObject
     private async Task CleanAsync(CancellationToken cancellationToken)
     {
         IsBusy = true;
-        StatusMessage = "Nettoyage en cours…";
 
         try
         {
             // Rebuild a scan containing only what the user ticked.
             var approved = BuildApprovedScan();
             // With nothing ticked there is nothing to send; the early return still passes through
-            // finally, so IsBusy is reset.
+            // finally, so IsBusy is reset, and the status is left as it was.
             if (approved.Count == 0)
             {
                 return;
             }
+
+            StatusMessage = "Nettoyage en cours…";
 
             Result<CleaningReport> result =
                 await _cleaner.CleanAsync(approved, null, cancellationToken);
@@ -141,12 +142,12 @@ public sealed partial class BrowsersViewModel : ObservableObject
                   + "un navigateur est probablement resté ouvert."
                 : freed + " libérés. Données de navigation supprimées.";
 
-            // The audit entry is written only after a successful clean, and the cancellation token
-            // is passed on so cancelling can also stop the log write.
+            // The audit entry is written only after a successful clean. The clean is done by then,
+            // so cancelling no longer stops the log write.
             await _audit.WriteAsync(
                 "Nettoyage des navigateurs",
                 $"{report.FilesDeleted} fichiers supprimés, {freed} libérés.",
-                cancellationToken);
+                CancellationToken.None);
 
             // The scan is now stale: force a fresh look.
             Profiles.Clear();

@@ -73,11 +73,11 @@ public sealed partial class OrganizerViewModel : ObservableObject
     public partial string? ParentPath { get; set; }
 
     /// <summary>
-    /// IsBusy raises IsIdle, which CanGoUp and CanApplySuggestion are built on. Refresh, Suggest
-    /// and Undo are re-evaluated too.
+    /// IsBusy raises IsIdle and what is built on it: CanGoUp, CanUndo and CanApplySuggestion. Go up,
+    /// Refresh, Suggest, Undo and Apply are re-evaluated too.
     /// </summary>
-    [NotifyPropertyChangedFor(nameof(IsIdle))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshCommand), nameof(SuggestCommand), nameof(UndoCommand))]
+    [NotifyPropertyChangedFor(nameof(IsIdle), nameof(CanGoUp), nameof(CanUndo), nameof(CanApplySuggestion))]
+    [NotifyCanExecuteChangedFor(nameof(GoUpCommand), nameof(RefreshCommand), nameof(SuggestCommand), nameof(UndoCommand), nameof(ApplySuggestionCommand))]
     [ObservableProperty]
     public partial bool IsBusy { get; set; }
 
@@ -98,6 +98,7 @@ public sealed partial class OrganizerViewModel : ObservableObject
     public partial int SelectedCount { get; set; }
 
     [NotifyPropertyChangedFor(nameof(CanApplySuggestion))]
+    [NotifyCanExecuteChangedFor(nameof(ApplySuggestionCommand))]
     [ObservableProperty]
     public partial bool HasSuggestion { get; set; }
 
