@@ -231,14 +231,14 @@ public sealed class StorageAnalyzer : IStorageAnalyzer
                 frame.Expanded = true;
                 visited++;
 
+                MeasureFiles(frame, largest);
+
                 // Progression bornée : un rapport tous les 64 dossiers, pas par dossier, pour que l'UI
                 // soit réveillée sans saturer.
                 if (visited % 64 == 0)
                 {
                     progress?.Report(new ScanProgress(frame.Path, visited, TotalCount: null, frame.OwnSize));
                 }
-
-                MeasureFiles(frame, largest);
 
                 foreach (string subdirectory in EnumerateDirectories(frame.Path))
                 {
