@@ -44,7 +44,8 @@ public sealed class WmiDriverScanner : IDriverScannerService
 
                 // Cancellation is checked for each object. An OperationCanceledException is not
                 // caught below, so it ends the task as cancelled, not as a failed Result.
-                foreach (ManagementObject mo in searcher.Get().Cast<ManagementObject>())
+                using var results = searcher.Get();
+                foreach (ManagementObject mo in results.Cast<ManagementObject>())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each ManagementObject is disposed after its properties are read.
@@ -126,7 +127,8 @@ public sealed class WmiDriverScanner : IDriverScannerService
         {
             using var searcher = new ManagementObjectSearcher(
                 "SELECT DeviceID FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
-            foreach (ManagementObject mo in searcher.Get().Cast<ManagementObject>())
+            using var devices = searcher.Get();
+            foreach (ManagementObject mo in devices.Cast<ManagementObject>())
             {
                 using (mo)
                 {
