@@ -132,7 +132,8 @@ public sealed class RestorePointService : IRestorePointService
         {
             using var searcher = new ManagementObjectSearcher(@"\\localhost\root\default",
                 "SELECT SequenceNumber FROM SystemRestore");
-            return searcher.Get().Count;
+            using var points = searcher.Get();
+            return points.Count;
         }
         catch (ManagementException ex)
         {

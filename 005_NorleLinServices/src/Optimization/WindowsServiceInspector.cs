@@ -31,7 +31,8 @@ public sealed class WindowsServiceInspector : IWindowsServiceInspector
                 // objects would be missing.
                 using var searcher = new ManagementObjectSearcher(
                     "SELECT Name, DisplayName, Description, State, StartMode FROM Win32_Service");
-                foreach (ManagementObject service in searcher.Get().Cast<ManagementObject>())
+                using var results = searcher.Get();
+                foreach (ManagementObject service in results.Cast<ManagementObject>())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each ManagementObject is disposed as soon as it has been read, including the
