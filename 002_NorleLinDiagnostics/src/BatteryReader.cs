@@ -82,7 +82,8 @@ public sealed class BatteryReader : IBatteryReader
     private static int? ReadChargePercent()
     {
         using ManagementObjectSearcher searcher = new("SELECT EstimatedChargeRemaining FROM Win32_Battery");
-        foreach (ManagementObject battery in searcher.Get().Cast<ManagementObject>())
+        using ManagementObjectCollection results = searcher.Get();
+        foreach (ManagementObject battery in results.Cast<ManagementObject>())
         {
             using (battery)
             {
@@ -108,7 +109,8 @@ public sealed class BatteryReader : IBatteryReader
         try
         {
             using ManagementObjectSearcher searcher = new(@"\\.\root\wmi", $"SELECT {propertyName} FROM {className}");
-            foreach (ManagementObject obj in searcher.Get().Cast<ManagementObject>())
+            using ManagementObjectCollection results = searcher.Get();
+            foreach (ManagementObject obj in results.Cast<ManagementObject>())
             {
                 using (obj)
                 {

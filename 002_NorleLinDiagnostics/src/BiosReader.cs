@@ -89,7 +89,8 @@ public sealed class BiosReader : IBiosReader
     private (string Manufacturer, string Version, DateOnly? ReleaseDate) ReadBios()
     {
         using ManagementObjectSearcher searcher = new("SELECT Manufacturer, SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS");
-        foreach (ManagementObject bios in searcher.Get().Cast<ManagementObject>())
+        using ManagementObjectCollection results = searcher.Get();
+        foreach (ManagementObject bios in results.Cast<ManagementObject>())
         {
             using (bios)
             {
@@ -113,7 +114,8 @@ public sealed class BiosReader : IBiosReader
         try
         {
             using ManagementObjectSearcher searcher = new("SELECT Manufacturer, Product FROM Win32_BaseBoard");
-            foreach (ManagementObject board in searcher.Get().Cast<ManagementObject>())
+            using ManagementObjectCollection results = searcher.Get();
+            foreach (ManagementObject board in results.Cast<ManagementObject>())
             {
                 using (board)
                 {

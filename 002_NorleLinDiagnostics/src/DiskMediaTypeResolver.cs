@@ -62,7 +62,8 @@ public sealed class DiskMediaTypeResolver
         ManagementScope scope = new(@"\\.\root\Microsoft\Windows\Storage");
         using ManagementObjectSearcher searcher = new(scope, new ObjectQuery("SELECT DeviceId, MediaType FROM MSFT_PhysicalDisk"));
 
-        foreach (ManagementObject obj in searcher.Get().Cast<ManagementObject>())
+        using ManagementObjectCollection results = searcher.Get();
+        foreach (ManagementObject obj in results.Cast<ManagementObject>())
         {
             using (obj)
             {
@@ -86,7 +87,8 @@ public sealed class DiskMediaTypeResolver
         Dictionary<string, StorageMediaType> result = new(StringComparer.OrdinalIgnoreCase);
 
         using ManagementObjectSearcher diskSearcher = new("SELECT Index, DeviceID FROM Win32_DiskDrive");
-        foreach (ManagementObject drive in diskSearcher.Get().Cast<ManagementObject>())
+        using ManagementObjectCollection results = diskSearcher.Get();
+        foreach (ManagementObject drive in results.Cast<ManagementObject>())
         {
             using (drive)
             {
