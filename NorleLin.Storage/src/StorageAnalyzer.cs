@@ -8,24 +8,24 @@ using Microsoft.Extensions.Logging;
 namespace NorleLin.Storage;
 
 /// <summary>
-/// Mesure l'occupation des dossiers (T13.1) : <c>WizTree</c> en mode natif, simplifié, sûr — sans
+/// Mesure l'occupation des dossiers : <c>WizTree</c> en mode natif, simplifié, sûr — sans
 /// <c>P/Invoke</c> ni support NTFS direct. Le balayage est itératif (<c>Stack</c>) pour tenir sur une
-/// arborescence profonde sans saturer la pile ; il obéit au contrat du plan racine (annulation dans la
+/// arborescence profonde sans saturer la pile ; il suit les règles de toute analyse (annulation dans la
 /// boucle, progression bornée en fréquence, jamais d'exception non gérée). On ne suit pas les réparse
 /// points (anti-boucle, cf. <see cref="StorageScanRoots.Enumeration"/>).
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class StorageAnalyzer : IStorageAnalyzer
 {
-    /// <summary>Borne du top N « plus gros fichiers » (T13.1) : budget mémoire fixe (ordre de grandeur).</summary>
+    /// <summary>Borne du top N « plus gros fichiers » : budget mémoire fixe (ordre de grandeur).</summary>
     private const int LargestFilesKept = 100;
 
-    /// <summary>Borne des sous-arbres conservés par nœud dans l'UI (ordre de grandeur, cf. plan T13.1).</summary>
+    /// <summary>Borne des sous-arbres conservés par nœud dans l'UI (ordre de grandeur).</summary>
     private const int ChildrenKeptPerNode = 25;
 
     /// <summary>
     /// En deçà de ce poids relatif au total des sous-dossiers, un sous-dossier n'est pas listé (sa taille
-    /// reste comptée dans celle du parent) : 0,5 %, ordre de grandeur du plan T13.1.
+    /// reste comptée dans celle du parent) : 0,5 %, un ordre de grandeur.
     /// </summary>
     private const double MinimumChildShare = 0.005;
 

@@ -6,7 +6,7 @@ namespace NorleLin.Storage;
 
 /// <summary>
 /// Résout le périmètre d'une analyse en dossiers racines et détermine quelles zones le système
-/// protège (T13.1). Utilisé par <see cref="StorageAnalyzer"/> : une seule définition de la règle
+/// protège. Utilisé par <see cref="StorageAnalyzer"/> : une seule définition de la règle
 /// « jamais Windows ni Program Files ».
 /// </summary>
 [SupportedOSPlatform("windows")]
@@ -47,7 +47,7 @@ public static class StorageScanRoots
     /// </summary>
     /// <param name="options">Périmètre et, pour les périmètres à racine unique, le dossier racine.</param>
     /// <remarks>
-    /// <see cref="StorageScanScope.Quick"/> mesure les six dossiers personnels (T13.1) sous un
+    /// <see cref="StorageScanScope.Quick"/> mesure les six dossiers personnels sous un
     /// unique nœud racine agrégé. Les chemins sont réduits aux dossiers existants et dédupliqués en
     /// <see cref="StringComparer.OrdinalIgnoreCase"/>, pour qu'un même dossier ne soit pas mesuré deux fois.
     /// </remarks>
@@ -85,7 +85,7 @@ public static class StorageScanRoots
 
     /// <summary>
     /// Vrai si le chemin est l'une des racines <c>Windows</c> / <c>Program Files</c> ou une partie de
-    /// leur arborescence (T13.1).
+    /// leur arborescence.
     /// </summary>
     public static bool IsSystemArea(string directoryPath)
     {
@@ -107,8 +107,8 @@ public static class StorageScanRoots
     }
 
     /// <summary>
-    /// Dossiers personnels Windows : Téléchargements, Documents, Images, Vidéos, Musique et Bureau
-    /// (T13.1), pris dans le profil courant. Seuls les dossiers existants sont gardés, dédupliqués
+    /// Dossiers personnels Windows : Téléchargements, Documents, Images, Vidéos, Musique et Bureau,
+    /// pris dans le profil courant. Seuls les dossiers existants sont gardés, dédupliqués
     /// en <see cref="StringComparer.OrdinalIgnoreCase"/>.
     /// </summary>
     private static IReadOnlyList<string> UserFolders()
