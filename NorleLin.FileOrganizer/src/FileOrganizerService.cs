@@ -444,19 +444,19 @@ public sealed class FileOrganizerService : IFileOrganizerService
     private static Result<string> ValidateFolder(string folderPath)
     {
         if (string.IsNullOrWhiteSpace(folderPath))
-            return Result.Failure<string>("Aucun dossier n'a été choisi.", "ORGANIZER_INVALID_PATH");
+            return Result.Failure<string>("Aucun dossier n'a été choisi.", OrganizerErrorCodes.InvalidPath);
 
         // Relative paths are refused before GetFullPath runs, so a folder never resolves against
         // the process's current directory.
         if (!Path.IsPathFullyQualified(folderPath))
         {
             return Result.Failure<string>(
-                $"Le chemin « {folderPath} » doit être absolu et pleinement qualifié.", "ORGANIZER_INVALID_PATH");
+                $"Le chemin « {folderPath} » doit être absolu et pleinement qualifié.", OrganizerErrorCodes.InvalidPath);
         }
 
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
         if (!Directory.Exists(full))
-            return Result.Failure<string>($"Le dossier « {full} » est introuvable.", "ORGANIZER_FOLDER_NOT_FOUND");
+            return Result.Failure<string>($"Le dossier « {full} » est introuvable.", OrganizerErrorCodes.FolderNotFound);
 
         return Result.Success(full);
     }

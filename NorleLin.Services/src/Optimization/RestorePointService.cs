@@ -1,5 +1,6 @@
 using System.Management;
 using NorleLin.Core.Abstractions;
+using NorleLin.Core.Errors;
 using NorleLin.Core.Results;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -121,7 +122,7 @@ public sealed class RestorePointService : IRestorePointService
         catch (UnauthorizedAccessException ex)
         {
             return Result.Failure($"Accès refusé lors de la création du point de restauration : {ex.Message}",
-                "PRIVILEGE_ELEVATION_REQUIRED");
+                ErrorCodes.PrivilegeElevationRequired);
         }
     }
 

@@ -1,5 +1,6 @@
 using NorleLin.Core.Abstractions;
 using NorleLin.Core.Enums;
+using NorleLin.Core.Errors;
 using NorleLin.Core.Results;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -165,7 +166,7 @@ public sealed class StartupManager : IStartupManager
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
-            return Result.Failure($"Accès refusé pour « {entry.Name} » : {ex.Message}", "PRIVILEGE_ELEVATION_REQUIRED");
+            return Result.Failure($"Accès refusé pour « {entry.Name} » : {ex.Message}", ErrorCodes.PrivilegeElevationRequired);
         }
         catch (IOException ex)
         {
