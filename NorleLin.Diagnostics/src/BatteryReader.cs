@@ -83,7 +83,7 @@ public sealed class BatteryReader : IBatteryReader
     {
         using ManagementObjectSearcher searcher = new("SELECT EstimatedChargeRemaining FROM Win32_Battery");
         using ManagementObjectCollection results = searcher.Get();
-        foreach (ManagementObject battery in results.Cast<ManagementObject>())
+        foreach (ManagementObject battery in results)
         {
             using (battery)
             {
@@ -110,7 +110,7 @@ public sealed class BatteryReader : IBatteryReader
         {
             using ManagementObjectSearcher searcher = new(@"\\.\root\wmi", $"SELECT {propertyName} FROM {className}");
             using ManagementObjectCollection results = searcher.Get();
-            foreach (ManagementObject obj in results.Cast<ManagementObject>())
+            foreach (ManagementObject obj in results)
             {
                 using (obj)
                 {

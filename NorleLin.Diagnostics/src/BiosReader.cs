@@ -90,7 +90,7 @@ public sealed class BiosReader : IBiosReader
     {
         using ManagementObjectSearcher searcher = new("SELECT Manufacturer, SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS");
         using ManagementObjectCollection results = searcher.Get();
-        foreach (ManagementObject bios in results.Cast<ManagementObject>())
+        foreach (ManagementObject bios in results)
         {
             using (bios)
             {
@@ -115,7 +115,7 @@ public sealed class BiosReader : IBiosReader
         {
             using ManagementObjectSearcher searcher = new("SELECT Manufacturer, Product FROM Win32_BaseBoard");
             using ManagementObjectCollection results = searcher.Get();
-            foreach (ManagementObject board in results.Cast<ManagementObject>())
+            foreach (ManagementObject board in results)
             {
                 using (board)
                 {

@@ -63,7 +63,7 @@ public sealed class DiskMediaTypeResolver
         using ManagementObjectSearcher searcher = new(scope, new ObjectQuery("SELECT DeviceId, MediaType FROM MSFT_PhysicalDisk"));
 
         using ManagementObjectCollection results = searcher.Get();
-        foreach (ManagementObject obj in results.Cast<ManagementObject>())
+        foreach (ManagementObject obj in results)
         {
             using (obj)
             {
@@ -88,7 +88,7 @@ public sealed class DiskMediaTypeResolver
 
         using ManagementObjectSearcher diskSearcher = new("SELECT Index, DeviceID FROM Win32_DiskDrive");
         using ManagementObjectCollection results = diskSearcher.Get();
-        foreach (ManagementObject drive in results.Cast<ManagementObject>())
+        foreach (ManagementObject drive in results)
         {
             using (drive)
             {

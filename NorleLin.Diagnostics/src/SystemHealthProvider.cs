@@ -37,7 +37,7 @@ public sealed partial class SystemHealthProvider : ISystemHealthProvider
     /// <inheritdoc />
     public async Task<Result<SystemHealthSnapshot>> CaptureAsync(CancellationToken cancellationToken = default)
     {
-        var snapshot = await Task.Run(() =>
+        return await Task.Run(() =>
         {
             cancellationToken.ThrowIfCancellationRequested();
             var disks = ReadDisks(cancellationToken);
@@ -64,7 +64,6 @@ public sealed partial class SystemHealthProvider : ISystemHealthProvider
                 HealthReasons = assessment.Reasons,
             });
         }, cancellationToken).ConfigureAwait(false);
-        return snapshot;
     }
 
     private string ReadWindowsVersion()

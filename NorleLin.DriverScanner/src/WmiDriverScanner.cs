@@ -45,7 +45,7 @@ public sealed class WmiDriverScanner : IDriverScannerService
                 // Cancellation is checked for each object. An OperationCanceledException is not
                 // caught below, so it ends the task as cancelled, not as a failed Result.
                 using var results = searcher.Get();
-                foreach (ManagementObject mo in results.Cast<ManagementObject>())
+                foreach (ManagementObject mo in results)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each ManagementObject is disposed after its properties are read.
@@ -128,7 +128,7 @@ public sealed class WmiDriverScanner : IDriverScannerService
             using var searcher = new ManagementObjectSearcher(
                 "SELECT DeviceID FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
             using var devices = searcher.Get();
-            foreach (ManagementObject mo in devices.Cast<ManagementObject>())
+            foreach (ManagementObject mo in devices)
             {
                 using (mo)
                 {

@@ -82,13 +82,13 @@ public sealed class RestorePointService : IRestorePointService
             // Counted before the call so a silently ignored request can be told apart from a real
             // creation.
             var before = CountRestorePoints();
-            using var toolkit = new ManagementClass(@"\\localhost\root\default", "SystemRestore", null);
-            using var inputArgs = toolkit.GetMethodParameters("CreateRestorePoint");
+            using var systemRestore = new ManagementClass(@"\\localhost\root\default", "SystemRestore", null);
+            using var inputArgs = systemRestore.GetMethodParameters("CreateRestorePoint");
             inputArgs["Description"] = description;
             inputArgs["RestorePointType"] = 12;
             inputArgs["EventType"] = 100;
 
-            using var outcome = toolkit.InvokeMethod("CreateRestorePoint", inputArgs, null);
+            using var outcome = systemRestore.InvokeMethod("CreateRestorePoint", inputArgs, null);
             // A missing outcome or ReturnValue is treated as 1, so an empty answer counts as a
             // refusal, not a success.
             var returnValue = Convert.ToUInt32(outcome?["ReturnValue"] ?? 1u);

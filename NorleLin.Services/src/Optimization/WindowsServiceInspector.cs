@@ -32,7 +32,7 @@ public sealed class WindowsServiceInspector : IWindowsServiceInspector
                 using var searcher = new ManagementObjectSearcher(
                     "SELECT Name, DisplayName, Description, State, StartMode FROM Win32_Service");
                 using var results = searcher.Get();
-                foreach (ManagementObject service in results.Cast<ManagementObject>())
+                foreach (ManagementObject service in results)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each ManagementObject is disposed as soon as it has been read, including the
