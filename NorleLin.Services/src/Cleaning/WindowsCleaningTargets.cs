@@ -143,7 +143,7 @@ public static class WindowsCleaningTargets
         candidates.Where(c => !string.IsNullOrEmpty(c) && Directory.Exists(c)).ToArray();
 
     /// <summary>Énumère les sous-dossiers sans faire échouer la résolution sur un dossier illisible.</summary>
-    private static string[] EnumerateDirectoriesSafely(string parent)
+    internal static string[] EnumerateDirectoriesSafely(string parent)
     {
         try
         {
