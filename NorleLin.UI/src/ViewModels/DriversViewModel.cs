@@ -101,13 +101,7 @@ public sealed record DriverViewModel(DriverInfo Model, Uri? SupportUrl)
         _ => HealthStatus.Unknown,
     };
 
-    public string Glyph => Status switch
-    {
-        HealthStatus.Healthy => "\uE930",
-        HealthStatus.Warning => "\uE7BA",
-        HealthStatus.Critical => "\uEA39",
-        _ => "\uE9CE",
-    };
+    public string Glyph => HomeViewModel.GlyphFor(Status);
 
     public string StatusLabel => Model.Status switch
     {

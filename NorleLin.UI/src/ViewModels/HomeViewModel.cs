@@ -182,7 +182,7 @@ public sealed partial class HomeViewModel : ObservableObject, IDisposable
     _ => "État indéterminé"
   };
 
-  private static string GlyphFor(HealthStatus status) => status switch
+  internal static string GlyphFor(HealthStatus status) => status switch
   {
     HealthStatus.Healthy => "\uE930",
     HealthStatus.Warning => "\uE7BA",
