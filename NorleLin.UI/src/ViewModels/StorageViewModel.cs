@@ -40,11 +40,12 @@ public sealed partial class StorageViewModel : ObservableObject
     public ObservableCollection<DuplicateGroupViewModel> Duplicates { get; } = [];
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanScanVolume))]
     [NotifyCanExecuteChangedFor(nameof(FullScanCommand), nameof(EntireVolumeScanCommand))]
     public partial string? SelectedVolume { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsIdle))]
+    [NotifyPropertyChangedFor(nameof(IsIdle), nameof(CanScanVolume))]
     [NotifyCanExecuteChangedFor(nameof(QuickScanCommand), nameof(FullScanCommand), nameof(EntireVolumeScanCommand), nameof(FindDuplicatesCommand))]
     public partial bool IsBusy { get; set; }
 
@@ -149,10 +150,6 @@ public sealed partial class StorageViewModel : ObservableObject
             CurrentItem = string.Empty;
         }
     }
-
-    partial void OnIsBusyChanged(bool value) => OnPropertyChanged(nameof(CanScanVolume));
-
-    partial void OnSelectedVolumeChanged(string? value) => OnPropertyChanged(nameof(CanScanVolume));
 }
 
 /// <summary>Un fichier ou un dossier, avec sa part de l'ensemble analysé.</summary>
